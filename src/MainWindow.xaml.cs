@@ -88,7 +88,23 @@ namespace IDM_resumer
         }
         void directoryCopyOrganizer(String fullPath, String to, String downloadName)
         {
-            directoryCopy(fullPath, to);
+            try
+            {
+                directoryCopy(fullPath, to);
+            }
+            catch (Exception ex)
+            {
+                // Remove the partial copy, so that the download is not taken as saved.
+                if (Directory.Exists(to))
+                {
+                    Directory.Delete(to, true);
+                }
+                Action failed = () => { statusBar1.Items.Clear(); };
+                failed += () => { statusBar1.Items.Add("Saving failed: " + ex.Message); };
+                failed += () => { saveButton.IsEnabled = true; };
+                this.Dispatcher.Invoke(failed, DispatcherPriority.ApplicationIdle);
+                return;
+            }
             Action action = () => { statusBar1.Items.Clear(); };
             action += () => { statusBar1.Items.Add("Successfully saved, now take the current folder to other Windows. Remember to have .NET 4.0 + IDM installed."); };
             action += () => { saveButton.IsEnabled = true; };
