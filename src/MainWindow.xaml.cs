@@ -155,13 +155,13 @@ namespace IDM_resumer
                 return;
             }
 
-            string id = getID(downloadName); ;
+            string id = getID(downloadName);
 
             string targetDir = Environment.CurrentDirectory + @"\" + downloadName;
             string copyToPath = @"HKEY_CURRENT_USER\Software\DownloadManager\" + id;
 
             //Check if already resumed
-            object checkIfAlreadyResumed = Registry.GetValue(@"HKEY_CURRENT_USER\Software\DownloadManager\" + id, 
+            object checkIfAlreadyResumed = Registry.GetValue(copyToPath, 
                 "LocalPath", "");
 
             if (checkIfAlreadyResumed != null)
