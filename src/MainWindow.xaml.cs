@@ -379,8 +379,7 @@ namespace IDM_resumer
         private static string getID(String downloadName)
         {
             String[] temp = downloadName.Split('_');
-            String ID = temp[temp.Length - 1];
-            return ID;
+            return temp[temp.Length - 1];
         }
 
         private double getSize(string keyName, string id)
