@@ -412,18 +412,18 @@ namespace IDM_resumer
         }
   
         //Search reg file for hex value to byte array
-        private static void readRegFile(String regFileName, out byte[] ba1, out byte[] ba2)
+        private static void readRegFile(String regFileName, out byte[] fileSizeByteA, out byte[] dwnlByteA)
         {
-            ba2 = getSearch(regFileName, "Downloaded\"=");
-            ba1 = getSearch(regFileName, "\"FileSize\"=");
+            dwnlByteA = getSearch(regFileName, "Downloaded\"=");
+            fileSizeByteA = getSearch(regFileName, "\"FileSize\"=");
             
-            if (ba1.Length == 0)
+            if (fileSizeByteA.Length == 0)
             {
                 Byte[] dwnlDuration = getSearch(regFileName, "dwnlDuration\"=");
                 Byte[] Duration = getSearch(regFileName, "\"Duration\"=");
                 double dspeed = (BitConverter.ToDouble(dwnlDuration, 0) / BitConverter.ToDouble(Duration, 0));
-                Int64 _fsize = (Int64)(BitConverter.ToInt64(ba2, 0) / dspeed);
-                ba1 = BitConverter.GetBytes(_fsize);
+                Int64 _fsize = (Int64)(BitConverter.ToInt64(dwnlByteA, 0) / dspeed);
+                fileSizeByteA = BitConverter.GetBytes(_fsize);
             }
         }
 
